@@ -1,0 +1,18 @@
+using System;
+using SkyDriveShow.API.v5;
+
+namespace SkyDriveShow.WPF.ViewModels
+{
+    public class AlbumViewModel : ItemViewModel<Album>
+    {
+        public AlbumViewModel(MainWindowViewModel mainWindowViewModel, Album item)
+            : base(mainWindowViewModel, item)
+        {
+        }
+        public Uri PictureUri
+        {
+            // The album thumbnail is taken from the album's own picture address.
+            get { return this.MainWindowViewModel.LiveClient.CombineUri(Item.id + "/picture"); }
+        }
+    }
+}
