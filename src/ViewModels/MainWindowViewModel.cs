@@ -5,7 +5,7 @@ using GalaSoft.MvvmLight;
 using SkyDriveShow.API.v5;
 using System.Windows.Input;
 using System.Collections;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 
 namespace SkyDriveShow.WPF.ViewModels
 {

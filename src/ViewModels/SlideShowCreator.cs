@@ -94,6 +94,7 @@ namespace SkyDriveShow.WPF.ViewModels
                     // The StreamWriter is not disposed, because that would close the request
                     // stream before the file and trailer are written.
                     var writer = new StreamWriter(stream);
+                    writer.NewLine = "\r\n";
                     writer.WriteLine("--AaB03x");
                     writer.WriteLine(@"Content-Disposition: form-data; name=""file""; filename=""video.wmv""");
                     writer.WriteLine("Content-Type: application/octet-stream");

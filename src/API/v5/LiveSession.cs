@@ -1,0 +1,7 @@
+namespace SkyDriveShow.API.v5
+{
+    public class LiveSession
+    {
+        public string AccessToken { get; set; }
+    }
+}
