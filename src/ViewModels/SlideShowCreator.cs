@@ -76,10 +76,10 @@ namespace SkyDriveShow.WPF.ViewModels
             var request = (HttpWebRequest)HttpWebRequest.Create(videoUri);
             request.Method = "POST";
             request.AllowWriteStreamBuffering = false;
-            // Write buffering is off, so the length must be exact: 133 is the byte count of the
+            // Write buffering is off, so the length must be exact: 135 is the byte count of the
             // multipart header and trailer written in OnVideoGetRequestStream, and changing any of
             // those lines means changing this number.
-            request.ContentLength = new FileInfo(tempPath).Length + 133;
+            request.ContentLength = new FileInfo(tempPath).Length + 135;
             request.ContentType = "multipart/form-data; boundary=AaB03x";
 
             request.BeginGetRequestStream(OnVideoGetRequestStream, request);
@@ -107,6 +107,7 @@ namespace SkyDriveShow.WPF.ViewModels
                     {
                         file.CopyTo(stream);
                     }
+                    writer.WriteLine();
                     writer.WriteLine("--AaB03x--");
                     writer.WriteLine();
                     writer.Flush();
@@ -125,8 +126,11 @@ namespace SkyDriveShow.WPF.ViewModels
             try
             {
                 var request = (HttpWebRequest)ar.AsyncState;
-                var response = request.EndGetResponse(ar);
-                var result = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                using (var response = request.EndGetResponse(ar))
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    var result = reader.ReadToEnd();
+                }
                 operation.PostOperationCompleted(s => OnPrepareCompleted(new AsyncCompletedEventArgs(null, false, null)), null);
             }
             catch (Exception ex)
@@ -148,6 +152,8 @@ namespace SkyDriveShow.WPF.ViewModels
             }
             catch (Exception ex)
             {
+                if (writer.IsOpen)
+                    writer.Close();
                 operation.PostOperationCompleted(s => OnPrepareCompleted(new AsyncCompletedEventArgs(ex, false, null)), null);
             }
         }

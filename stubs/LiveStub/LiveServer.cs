@@ -103,8 +103,8 @@ namespace LiveStub
         }
 
         /// <summary>
-        /// Stores the file part of a multipart/form-data body in the folder. The closing boundary may
-        /// follow the file's bytes directly or after a line end.
+        /// Stores the file part of a multipart/form-data body in the folder. The closing delimiter is a
+        /// line end, then the boundary; a body without it fails.
         /// </summary>
         private static string Upload(HttpListenerRequest request, string folder)
         {
@@ -114,9 +114,7 @@ namespace LiveStub
             var text = latin1.GetString(body.ToArray());
             var boundary = "--" + request.ContentType.Substring(request.ContentType.IndexOf("boundary=") + 9);
             var start = text.IndexOf("\r\n\r\n") + 4;
-            var end = text.LastIndexOf(boundary + "--");
-            if (text.Substring(end - 2, 2) == "\r\n")
-                end -= 2;
+            var end = text.LastIndexOf("\r\n" + boundary + "--");
             var name = Regex.Match(text.Substring(0, start), "filename=\"([^\"]*)\"").Groups[1].Value;
             var file = Path.Combine(folder, Path.GetFileName(name));
             File.WriteAllBytes(file, latin1.GetBytes(text.Substring(start, end - start)));
