@@ -129,7 +129,7 @@ namespace SkyDriveShow.WPF.ViewModels
                 using (var response = request.EndGetResponse(ar))
                 using (var reader = new StreamReader(response.GetResponseStream()))
                 {
-                    var result = reader.ReadToEnd();
+                    reader.ReadToEnd();
                 }
                 operation.PostOperationCompleted(s => OnPrepareCompleted(new AsyncCompletedEventArgs(null, false, null)), null);
             }
