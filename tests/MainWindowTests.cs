@@ -45,11 +45,11 @@ namespace SkyDriveShow.Tests
         }
     }
 
-    public class JobTests : IClassFixture<LiveFixture>
+    public class MainWindowTests : IClassFixture<LiveFixture>
     {
         private readonly LiveFixture live;
 
-        public JobTests(LiveFixture live)
+        public MainWindowTests(LiveFixture live)
         {
             this.live = live;
         }
